@@ -159,7 +159,7 @@ namespace Cyteza.Ets5.Setup
                     }
                     if (viewModel.InstallationViewModel.ApplyRestartStatus == ApplyRestart.RestartInitiated)
                     {
-                        returnCode = 0x641; // ERROR_SUCCESS_REBOOT_INITIATED
+                        returnCode = 0x669; // ERROR_SUCCESS_REBOOT_INITIATED
                     }
                 }
                 else if (viewModel.InstallationViewModel.State == InstallationState.Failed)
@@ -251,7 +251,7 @@ namespace Cyteza.Ets5.Setup
             }
             // Reached only when the shutdown request was accepted; the engine is told a reboot has
             // been started.
-            Engine.Quit(0x641); // ERROR_SUCCESS_REBOOT_INITIATED
+            Engine.Quit(0x669); // ERROR_SUCCESS_REBOOT_INITIATED
         }
         #endregion
     }
