@@ -60,9 +60,8 @@ namespace Cyteza.Ets5.Setup
             {
                 if (_refreshCommand == null)
                 {
-                    // The can-execute predicate always returns false, so any control bound to this
-                    // command stays disabled.
-                    _refreshCommand = new RelayCommand(param => Refresh(), param => false);
+                    _refreshCommand = new RelayCommand(param => Refresh(),
+                        param => InstallationViewModel.State != InstallationState.Applying);
                 }
                 return _refreshCommand;
             }

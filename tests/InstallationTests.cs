@@ -74,19 +74,23 @@ namespace Cyteza.Ets5.Setup.Tests
         }
 
         [Fact]
-        public void CloseCommandIsDisabledWhileApplying()
+        public void CommandsAreDisabledWhileApplying()
         {
             var engine = new TestEngine();
             var ba = Start(engine, Display.Full, out var root);
             var closed = 0;
             root.RequestClose += (sender, e) => closed++;
 
+            Assert.True(root.RefreshCommand.CanExecute(null));
+            root.RefreshCommand.Execute(null);
+            Assert.Equal(new[] { "Detect", "Detect" }, engine.Calls);
             root.CloseCommand.Execute(null);
             Assert.Equal(1, closed);
 
             ba.OnDetectComplete(0);
             ba.OnPlanComplete(0);
             Assert.False(root.CloseCommand.CanExecute(null));
+            Assert.False(root.RefreshCommand.CanExecute(null));
         }
 
         static void OnNewThread(Action test)
