@@ -11,6 +11,9 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
+// The host creates this class; BootstrapperCore.config names the assembly.
+[assembly: BootstrapperApplication(typeof(Cyteza.Ets5.Setup.Ets5Setup))]
+
 namespace Cyteza.Ets5.Setup
 {
     /// <summary>
