@@ -26,7 +26,7 @@ namespace Cyteza.Ets5.Setup
 
         public bool CanExecute(object parameter)
         {
-            return _canExecute == null || _canExecute(parameter);
+            return _canExecute(parameter);
         }
 
         public void Execute(object parameter)
