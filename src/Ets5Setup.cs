@@ -60,6 +60,9 @@ namespace Cyteza.Ets5.Setup
         [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
         static extern bool OpenProcessToken(IntPtr h, int acc, ref IntPtr phtok);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern bool CloseHandle(IntPtr handle);
+
         [DllImport("advapi32.dll", SetLastError = true)]
         static extern bool LookupPrivilegeValue(string host, string name, ref Int64 pluid);
         [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
@@ -96,7 +99,7 @@ namespace Cyteza.Ets5.Setup
             }
             try
             {
-                var process = new Process
+                using (var process = new Process
                 {
                     StartInfo =
                     {
@@ -104,8 +107,10 @@ namespace Cyteza.Ets5.Setup
                         UseShellExecute = true,
                         Verb = "open"
                     }
-                };
-                process.Start();
+                })
+                {
+                    process.Start();
+                }
             }
             finally
             {
@@ -243,6 +248,8 @@ namespace Cyteza.Ets5.Setup
                     AdjustTokenPrivileges(tokenHandle, false, ref tokenPrivilege, 0,
                         IntPtr.Zero, IntPtr.Zero);
                 }
+                // The enabled privilege stays with the process token once its handle is closed.
+                CloseHandle(tokenHandle);
             }
             // Zero timeout, running applications are not forced to close, and reboot follows
             // shutdown; on failure the last Win32 error is thrown as an exception.
