@@ -87,8 +87,6 @@ namespace Cyteza.Ets5.Setup
 
         #region Public methods
 
-        #region Instrument define
-        
         public static void LaunchUrl(string uri)
         {
             Cursor cursorBackup = null;
@@ -120,8 +118,6 @@ namespace Cyteza.Ets5.Setup
                 }
             }
         }
-        
-        #endregion
 
         #endregion
 
