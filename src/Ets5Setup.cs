@@ -195,8 +195,8 @@ namespace Cyteza.Ets5.Setup
                 // Both "-lang" and "/lang" are accepted; the switch name is case-sensitive.
                 if (args[i].StartsWith("-") || args[i].StartsWith("/"))
                 {
-                    var cmdLine = args[i].Substring(1);
-                    switch (cmdLine)
+                    var switchName = args[i].Substring(1);
+                    switch (switchName)
                     {
                         case "lang" :
                             // A trailing "lang" with no value is ignored.
